@@ -1,0 +1,7 @@
+namespace ArticleRatings
+{
+    public interface IUserLineEx : ILineEx, IStatEx
+    {
+        User User { get; }
+    }
+}
