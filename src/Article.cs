@@ -9,7 +9,7 @@ namespace ArticleRatings
     public class Article
     {
         User _User;
-        public User User { get { return _User; } }
+        public User User { get { return _User; } set { _User = value; } }
 
         string _Url = String.Empty;
         string _Title = String.Empty;

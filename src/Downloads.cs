@@ -105,6 +105,7 @@ namespace ArticleRatings
 
         if (old == null)  // New article
         {
+          article.User = user;
           user.Articles.Add(article);
           matched.Add(article.Url);
         }
