@@ -173,6 +173,12 @@ namespace ArticleRatings
                             case "Name":
                                 read = 2;
                                 break;
+                            case "PeriodStart":
+                                read = 3;
+                                break;
+                            case "PeriodMinutes":
+                                read = 4;
+                                break;
                             case "Articles":
                                 // Nested collections are read by their own loop, which returns on
                                 // their end tag, so this loop carries on after it.
@@ -189,6 +195,12 @@ namespace ArticleRatings
                             case 2:
                                 user.Name = x.Value;
                                 break;
+                            case 3:
+                                (user.AutoSettings = user.AutoSettings ?? new Auto.Settings()).PeriodStart = XmlConvert.ToTimeSpan(x.Value);
+                                break;
+                            case 4:
+                                (user.AutoSettings = user.AutoSettings ?? new Auto.Settings()).PeriodMinutes = XmlConvert.ToInt32(x.Value);
+                                break;
                         }
                         break;
                     case XmlNodeType.EndElement:
@@ -196,6 +208,8 @@ namespace ArticleRatings
                         {
                             case "Id":
                             case "Name":
+                            case "PeriodStart":
+                            case "PeriodMinutes":
                                 break;
                             case "User":
                                 // A User is added only on its end tag, so a truncated file drops
@@ -513,6 +527,11 @@ namespace ArticleRatings
                     w.WriteAttributeString("Version", "1");
                     w.WriteElementString("Id", XmlConvert.ToString(user.Id));
                     w.WriteElementString("Name", user.Name);
+                    if (user.AutoSettings != null)
+                    {
+                        w.WriteElementString("PeriodStart", XmlConvert.ToString(user.AutoSettings.PeriodStart));
+                        w.WriteElementString("PeriodMinutes", XmlConvert.ToString(user.AutoSettings.PeriodMinutes));
+                    }
                     w.WriteStartElement("Articles");
                     foreach (Article article in user.Articles.Values)
                     {

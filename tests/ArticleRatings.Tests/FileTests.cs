@@ -96,5 +96,20 @@ namespace ArticleRatings.Tests
             Assert.Equal(2, votings[1][Status.Silver, 4]);
             Assert.Same(votings[2], Assert.Single(stats[1].VotingsIncluded));
         }
+
+        [Fact]
+        public void ScheduleSurvivesWriteAndRead()
+        {
+            string path = Path.Combine(_Folder, "ratings.bob");
+            Users users = SampleUsers();
+            users[1001].AutoSettings = new Auto.Settings() { PeriodStart = new TimeSpan(8, 30, 0), PeriodMinutes = 60 };
+            xml.Write(path, users);
+
+            users = xml.Read(path);
+
+            Assert.Equal(new TimeSpan(8, 30, 0), users[1001].AutoSettings.PeriodStart);
+            Assert.Equal(60, users[1001].AutoSettings.PeriodMinutes);
+            Assert.Null(users[1002].AutoSettings);
+        }
     }
 }
