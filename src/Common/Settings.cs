@@ -72,12 +72,12 @@ namespace Common
 
         public bool Bool
         {
-            get { object value = Value; return value is int ? (int)value != 0 : (bool)_Default; }
+            get { return Settings.Get(null, _Name, (bool)_Default ? 1 : 0, _Hive) != 0; }
         }
 
         public int Int
         {
-            get { object value = Value; return value is int ? (int)value : (int)_Default; }
+            get { return Settings.Get(null, _Name, (int)_Default, _Hive); }
         }
 
         public string String
@@ -97,7 +97,7 @@ namespace Common
 
         public void Set(int value)
         {
-            Settings.Write(null, _Name, value, RegistryValueKind.DWord, _Hive);
+            Settings.Set(null, _Name, value, _Hive);
         }
 
         public void Set(string value)
