@@ -112,8 +112,11 @@ namespace ArticleRatings
         else  // Adding to existing article
         {
           // The URL is replaced before it is recorded in matched. Later exclusion checks compare
-          // against the stored article's current URL.
+          // against the stored article's current URL. Articles is keyed by URL, so the article is
+          // re-keyed under the new one.
+          user.Articles.Remove(old.Url);
           old.Url = article.Url;
+          user.Articles.Add(old);
           old.Title = article.Title;
           old.Description = article.Description;
           // AscAssists could change as well (when someone else is added),

@@ -288,6 +288,7 @@ namespace ArticleRatings
 			PreviewKeyDown += Window_PreviewKeyDown;
 
 			AddCommandBindings();
+			_HideDuplicates.IsChecked = Glob.HideDuplicates;
 
 			EventManager.RegisterClassHandler(typeof(DataRow),          Control.MouseDoubleClickEvent, new RoutedEventHandler((s,a)=>SwapViews()));
 			EventManager.RegisterClassHandler(typeof(DataGridControl),  UIElement.PreviewKeyDownEvent, new RoutedEventHandler((s,a)=>grid_PreviewKeyDown(s, (KeyEventArgs)a)));

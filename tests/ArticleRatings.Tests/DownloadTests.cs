@@ -97,6 +97,8 @@ views 87
                 Assert.Equal(2, user.Articles.Count);
                 Assert.Equal("/KB/dotnet/widgets.aspx", stored.Url);
                 Assert.Equal(new[] { 2, 3 }, stored.Stats.Values.Select(s => s.Votes));
+                Assert.Same(stored, user.Articles["/KB/dotnet/widgets.aspx"]);
+                Assert.True(user.Articles.Remove(stored.Url));
             }
         }
 
