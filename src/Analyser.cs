@@ -259,15 +259,16 @@ namespace ArticleRatings
             CullingHistory
         }
 
-        private static void RaiseFinished()
+        private static void RaiseFinished(SynchronizationContext context, Article article)
         {
             // Send waits until handlers have run. This runs after _Working is cleared, so a
-            // handler can start a new analysis.
-            _Context.Send(
+            // handler can start a new analysis; the context and article are the ones this run
+            // took before, not those a new analysis sets.
+            context.Send(
                 state => 
                 { 
                     if (Finished != null) 
-                        Finished(null, new FinishedEventArgs() { Article = _Article }); 
+                        Finished(null, new FinishedEventArgs() { Article = article }); 
                 }, 
                 null);
         }
@@ -275,6 +276,7 @@ namespace ArticleRatings
         private static void AnalyseMain(object oArticle)
         {
             var article = (Article)oArticle;
+            var context = _Context;
 
             try
             {
@@ -285,7 +287,7 @@ namespace ArticleRatings
                 // Cleared in finally so that an exception or a cancel still lets Analyse run
                 // again.
                 _Working = 0;
-                RaiseFinished();
+                RaiseFinished(context, article);
             }
         }
 
@@ -686,9 +688,9 @@ namespace ArticleRatings
                             stat.Votings.Count,
                     });
 
-                    // When the stat to be checked has no possibles, the pair is skipped and the
-                    // neighbour's possibles are kept.
-                    var testStat = forwards ? stat : previous;
+                    // When the neighbouring stat has no possibles, the pair is skipped and this
+                    // stat's possibles are kept.
+                    var testStat = previous;
 
                     if (testStat.Votings.Count > 0)
                     {

@@ -44,8 +44,8 @@ namespace ArticleRatings
                 }
             }
 
-            // previous now holds the oldest stat. It is added back if it was dropped, so the
-            // earliest stat is always kept.
+            // previous now holds the oldest stat, or null when there are none. It is added back if
+            // it was dropped, so the earliest stat is always kept.
             var found = false;
             article.Stats.Clear();
             // The kept stats are in newest-first order. They are added back in that order, relying
@@ -55,7 +55,7 @@ namespace ArticleRatings
                 article.Stats.Add(stat);
                 if (stat == previous) found = true;
             }
-            if (!found)
+            if (!found && previous != null)
                 article.Stats.Add(previous);
         }
 

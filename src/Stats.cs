@@ -583,7 +583,7 @@ namespace ArticleRatings
 
 		public bool StatAnalysisChanged
 		{
-			get { return StatEx.StatAnalysisChanged; }
+			get { return !string.IsNullOrEmpty(StatAnalysis); }
 		}
 
 		public float CalculatedPopularity

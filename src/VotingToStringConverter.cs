@@ -14,7 +14,7 @@ namespace ArticleRatings
         {
             if (value is Voting)
             {
-                return "hi" + ((Voting)value).ToString();
+                return ((Voting)value).ToString();
             }
             return null;
         }

@@ -649,7 +649,7 @@ namespace ArticleRatings
 			if ((SelectedUserInternal == null) && (_View != Views.None))
 				return;
 
-			if ((SelectedArticle == null) && (_View == Views.Articles))
+			if ((SelectedArticle == null) && ((_View == Views.Articles) || (_View == Views.TotalDetails)))
 				return;
 
 			switch (_View)

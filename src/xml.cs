@@ -511,9 +511,8 @@ namespace ArticleRatings
         /// </summary>
         public static void Write(string filepath, Users users)
         {
-            // Creates the target folder first; a bare file name with no folder part makes
-            // GetDirectoryName return an empty string, which this call rejects.
-            Directory.CreateDirectory(Path.GetDirectoryName(filepath));
+            // Creates the target folder first; a bare file name is taken as in the current folder.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filepath)));
             using (CompressStream xs = CompressStream.Create(filepath, FileAccess.Write))
             using (XmlTextWriter w = new XmlTextWriter(xs, System.Text.Encoding.UTF8))
             if (w != null)

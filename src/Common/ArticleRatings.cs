@@ -168,8 +168,8 @@ namespace Common
     class WPFPositionPersister : PositionPersister<WPFControl, System.Windows.Window>
     {
         /// <summary>
-        /// Static and never cleared, so every registered control and its window stay referenced for
-        /// the life of the process.
+        /// Static; each entry is removed when its window closes, so closed windows and their
+        /// controls are not kept referenced.
         /// </summary>
         private static System.Collections.Generic.Dictionary<WPFControl, WPFPositionPersister> sList = new System.Collections.Generic.Dictionary<WPFControl, WPFPositionPersister>();
 
@@ -212,10 +212,10 @@ namespace Common
             // Dictionary.Add throws if the control is already registered; go through GetCreate
             // rather than calling the constructor twice.
             sList.Add(control, this);
-            // Walks up the logical parents; the outermost Window found becomes Form. Form stays
-            // null when the control is not yet parented inside a Window, and the Closing hookup
-            // below then throws.
-            for (WPFControl p = Control; p != null; p = p.Parent as WPFControl)
+            // Walks up the logical parents, panels included; the outermost Window found becomes
+            // Form. Form stays null when the control is not yet parented inside a Window, and the
+            // Closing hookup below then throws.
+            for (FrameworkElement p = Control; p != null; p = p.Parent as FrameworkElement)
             {
                 if (p is System.Windows.Window) Form = (System.Windows.Window)p;
             }
@@ -224,6 +224,7 @@ namespace Common
             // sessions without any call from the window itself.
             Control.Loaded += (s, e) => Restore();
             Form.Closing += (s, e) => Save();
+            Form.Closed += (s, e) => sList.Remove(control);
         }
 
         protected override System.Windows.Rect Position

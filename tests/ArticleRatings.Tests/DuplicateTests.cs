@@ -62,12 +62,15 @@ namespace ArticleRatings.Tests
         public void CleanKeepsTheNewestOfEachRunTheOldestAndThoseWithVotes()
         {
             Article article = Snapshots(Runs);
+            var empty = new Article(article.User, "/KB/a/Empty.aspx");
+            article.User.Articles.Add(empty);
             var users = new Users();
             users.Add(article.User);
 
             Cleaner.Clean(users);
 
             Assert.Equal(new[] { 0, 2, 3, 4, 7 }, Indexes(article.Stats.Values));
+            Assert.Empty(empty.Stats);
         }
     }
 }
