@@ -1,19 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Policy;
-using System.Threading;
-using System.Timers;
-using System.Web;
-using System.Web.Configuration;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Forms;
-using System.Xml.Serialization;
-using Xceed.Wpf.DataGrid;
-using MessageBox = System.Windows.MessageBox;
 
 namespace ArticleRatings.Auto
 {

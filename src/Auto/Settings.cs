@@ -1,14 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
-using System.Security.Policy;
-using System.Timers;
-using System.Web;
-using System.Web.Configuration;
-using System.Windows;
-using System.Windows.Controls;
-using System.Xml.Serialization;
-using Xceed.Wpf.DataGrid;
-using MessageBox = System.Windows.MessageBox;
 
 namespace ArticleRatings.Auto
 {

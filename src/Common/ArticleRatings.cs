@@ -1,18 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Policy;
-using System.Threading;
-using System.Timers;
-using System.Web;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Forms;
-using System.Windows.Input;
-using System.Xml.Serialization;
-using Xceed.Wpf.DataGrid;
 using WPFControl = System.Windows.Controls.Control;
 
 namespace Common
