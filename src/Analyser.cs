@@ -427,9 +427,9 @@ namespace ArticleRatings
                     // With totals here, keep exact matches. Without them, keep only those that can
                     // precede the next recorded totals.
                     if (stat.VotingTotals != null)
-                        totalsMatched = Analyse3(stat.VotingTotals, uniquePossibles);
+                        totalsMatched = PossiblesMatching(stat.VotingTotals, uniquePossibles);
                     else
-                        totalsMatched = Analyse4(article.Stats.NextVotingTotals(stat), uniquePossibles);
+                        totalsMatched = PossiblesPreceding(article.Stats.NextVotingTotals(stat), uniquePossibles);
 
                     if (_Cancel) return;
 
@@ -627,20 +627,20 @@ namespace ArticleRatings
                     foreach (var voting in stat.Votings)
                         voting.AutoExcluded = false;
 
-            bool no_cull_changes = true;
-            for (int times = 0; times < 100 && no_cull_changes != false; /* NO INCREMENT */)
+            bool cull_changes = true;
+            for (int times = 0; times < 100 && cull_changes; /* NO INCREMENT */)
             {
-                no_cull_changes = false;
+                cull_changes = false;
 
                 if (_Cancel) return;
                 Trace.WriteLine("Forward:");
                 if (CullHistoryCore(article, article.Stats.Values, true))
-                    no_cull_changes = true;
+                    cull_changes = true;
 
                 if (_Cancel) return;
                 Trace.WriteLine("Backward:");
                 if (CullHistoryCore(article, article.Stats.Values, false))
-                    no_cull_changes = true;
+                    cull_changes = true;
 
                 ++times;
             }
@@ -690,9 +690,7 @@ namespace ArticleRatings
 
                     // When the neighbouring stat has no possibles, the pair is skipped and this
                     // stat's possibles are kept.
-                    var testStat = previous;
-
-                    if (testStat.Votings.Count > 0)
+                    if (previous.Votings.Count > 0)
                     {
                         var included = stat.Votings.Count(v => !v.Excluded);
 
@@ -854,7 +852,7 @@ namespace ArticleRatings
                             if (delta != 1)
                                 analysis += delta + "x";
 
-                            analysis += ((string)status.ToString())[0] + value.ToString();
+                            analysis += status.ToString()[0] + value.ToString();
                         }
                     }
                 }
@@ -877,7 +875,7 @@ namespace ArticleRatings
                   : stat.VotingTotals.ToString()));
         }
 
-        private static List<Voting> Analyse3(Voting.Totals totals, List<Voting> possibles)
+        private static List<Voting> PossiblesMatching(Voting.Totals totals, List<Voting> possibles)
         {
             if (totals == null)
                 return possibles;
@@ -889,7 +887,7 @@ namespace ArticleRatings
             return matches;
         }
 
-        private static List<Voting> Analyse4(Voting.Totals totals, List<Voting> possibles)
+        private static List<Voting> PossiblesPreceding(Voting.Totals totals, List<Voting> possibles)
         {
             if (totals == null)
                 return possibles;
@@ -981,7 +979,7 @@ namespace ArticleRatings
 
                 public override string ToString()
                 {
-                    return ((string)this.Status.ToString()) + Value;
+                    return this.Status.ToString() + Value;
                 }
             }
         }
