@@ -371,7 +371,7 @@ namespace ArticleRatings
                 Trace.WriteLine(
                       "\n\n" +
                       "Stat:" +
-                      Common.A.ToNormalDisplay(stat.DateTime) +
+                      Common.Extensions.ToNormalDisplay(stat.DateTime) +
                       " Votes:" +
                       stat.Votes +
                       " Rating:" +
@@ -722,7 +722,7 @@ namespace ArticleRatings
                         var reduced = included - now_included;
                         Trace.WriteLine(
                               "Stat:" +
-                              Common.A.ToNormalDisplay(stat.DateTime) +
+                              Common.Extensions.ToNormalDisplay(stat.DateTime) +
                               " Reduced:" +
                               stat.Votings.Count +
                               " To:" +
@@ -864,7 +864,7 @@ namespace ArticleRatings
         private static string StatString(Stat stat)
         {
             return("Stat:" +
-                Common.A.ToNormalDisplay(stat.DateTime) +
+                Common.Extensions.ToNormalDisplay(stat.DateTime) +
                 " Votes:" +
                 stat.Votes +
                 " Rating:" +

@@ -748,7 +748,7 @@ namespace ArticleRatings
 				break;
 
 				case Views.TotalDetails:
-				_HistoryText.Text = Common.A.ToNormalDisplay(CurrentStatDateTime);
+				_HistoryText.Text = Common.Extensions.ToNormalDisplay(CurrentStatDateTime);
 				break;
 
 				case Views.Articles:
@@ -1130,7 +1130,7 @@ namespace ArticleRatings
 						return;
 
 					DateTime        dt      = l.Stat.DateTime;
-					if (MessageBoxResult.Yes != MessageBox.Show("Are you sure you want to remove all stats from '" + Common.A.ToNormalDisplay(dt) + "' ?", "Confimation", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning))
+					if (MessageBoxResult.Yes != MessageBox.Show("Are you sure you want to remove all stats from '" + Common.Extensions.ToNormalDisplay(dt) + "' ?", "Confimation", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning))
 						return;
 
 					// In Totals, one row stands for one snapshot time across all of the author's

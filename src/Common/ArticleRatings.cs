@@ -55,7 +55,7 @@ namespace Common
 }
 namespace Common
 {
-    static class A
+    static class Extensions
     {
         public static string ToNormalDisplay(this DateTime dt)
         {
@@ -68,11 +68,11 @@ namespace Common
         }
 
         /// <summary>
-        /// Returns the middle element of the sorted sequence, not the most frequent one. With 4
-        /// items the index is 4 / 2 = 2, the upper of the two middle values. An empty sequence
-        /// gives default(T). The sequence is enumerated twice, once to count and once to sort.
+        /// Returns the middle element of the sorted sequence. With 4 items the index is 4 / 2 = 2,
+        /// the upper of the two middle values. An empty sequence gives default(T). The sequence is
+        /// enumerated twice, once to count and once to sort.
         /// </summary>
-        public static T Modal<T>(this IEnumerable<T> list)
+        public static T Median<T>(this IEnumerable<T> list)
         {
             int c = list.Count();
             if (c == 0) return default(T);
@@ -121,8 +121,8 @@ namespace Common
                 // Example: a window of type MainWindow gives "Positions\MainWindow"; a control of
                 // type Grid inside it gives "Positions\MainWindow\Grid".
                 return IsForm
-                    ? ("" + KEY + '\\' + FormName)
-                    : ("" + KEY + '\\' + FormName + '\\' + ControlName);
+                    ? (KEY + '\\' + FormName)
+                    : (KEY + '\\' + FormName + '\\' + ControlName);
             }
         }
 
@@ -146,10 +146,10 @@ namespace Common
             // that edge unchanged.
             System.Windows.Rect r = Position;
             System.Windows.Rect d = new Rect();
-            d.Y = (double)Settings.Get(k, "Top", (int)r.Top);
-            d.X = (double)Settings.Get(k, "Left", (int)r.Left);
-            d.Width = (double)Settings.Get(k, "Width", (int)r.Width);
-            d.Height = (double)Settings.Get(k, "Height", (int)r.Height);
+            d.Y = Settings.Get(k, "Top", (int)r.Top);
+            d.X = Settings.Get(k, "Left", (int)r.Left);
+            d.Width = Settings.Get(k, "Width", (int)r.Width);
+            d.Height = Settings.Get(k, "Height", (int)r.Height);
             Position = d;
         }
     }
