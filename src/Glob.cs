@@ -9,7 +9,7 @@ namespace ArticleRatings
         /// <summary>
         /// -1 means no user has been chosen yet.
         /// </summary>
-        public static readonly Setting SelectedUserIndex = new Setting("SelectedUserIndex", -1);
+        public static readonly Setting SelectedUserId = new Setting("SelectedUserIndex", -1);
         static readonly Setting HideDuplicatesSetting = new Setting("HideDuplicates", false);
         public static bool HideDuplicates {
             get {

@@ -51,11 +51,11 @@ namespace ArticleRatings
 		/// </summary>
 		public Voting.Totals NextVotingTotals(Stat stat)
 		{
-			bool b = false;
+			bool found = false;
 
 			foreach(Stat s in Values) {
-				if(s == stat)						b = true;
-				if(b && s.VotingTotals != null)		return s.VotingTotals;
+				if(s == stat)						found = true;
+				if(found && s.VotingTotals != null)	return s.VotingTotals;
 			}
 
 			return null;

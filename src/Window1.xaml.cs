@@ -244,14 +244,14 @@ namespace ArticleRatings
 
 						if ((u != null) && (u.Id > 0))
 						{
-							Int32 num = u.Articles.Count;
+							Int32 articleCount = u.Articles.Count;
 
 								 // Rank by article count: 25 or more, 15 to 24, 5 to 14, 1 to 4,
 								 // and 0. For example, 7 articles gives "Writer".
-								 if (num >= 25) return "Legend";
-							else if (num >= 15) return "Prolific";
-							else if (num >=  5) return "Writer";
-							else if (num >=  1) return "Contributor";
+								 if (articleCount >= 25) return "Legend";
+							else if (articleCount >= 15) return "Prolific";
+							else if (articleCount >=  5) return "Writer";
+							else if (articleCount >=  1) return "Contributor";
 							else                return "Browser";
 						}
 
@@ -779,7 +779,7 @@ namespace ArticleRatings
 			// reselected.
 			if ((_View == Views.Authors) && (user == null))
 			{
-				Int32 userId = (Glob.SelectedUserIndex.Int);
+				Int32 userId = Glob.SelectedUserId.Int;
 				user = Users.Values.SingleOrDefault(u => u.Id == userId);
 			}
 
@@ -1195,8 +1195,8 @@ namespace ArticleRatings
 		/// </summary>
 		private void Users_Changed(Object sender, EventArgs e)
 		{
-			Int32 selectedUserIndex = Glob.SelectedUserIndex.Int;
-			User user = Users.Values.SingleOrDefault(u => u.Id == selectedUserIndex);
+			Int32 userId = Glob.SelectedUserId.Int;
+			User user = Users.Values.SingleOrDefault(u => u.Id == userId);
 
 			if (user != null)
 				SwapView(Views.Articles, user);
@@ -1213,7 +1213,7 @@ namespace ArticleRatings
 			User u = SelectedUserInternal;
 			Int32 userId = (u == null) ? 0 : u.Id;
 			if (userId > 0)
-				Glob.SelectedUserIndex.Set(userId);
+				Glob.SelectedUserId.Set(userId);
 
 			SelectedArticle = null;
 
@@ -1346,13 +1346,13 @@ namespace ArticleRatings
 
 			// The selection is matched by Id, not by reference, because after a file open or a
 			// delete the User objects are new instances. The fallback order is the current
-			// selection, then the stored Glob.SelectedUserIndex, then "All Users".
+			// selection, then the stored Glob.SelectedUserId, then "All Users".
 			if (selected != null)
 				newSelected = Users.Values.SingleOrDefault(u => u.Id == selected.Id);
 
 			if (newSelected == null)
 			{
-				Int32 userId = (Glob.SelectedUserIndex.Int);
+				Int32 userId = Glob.SelectedUserId.Int;
 				newSelected = Users.Values.SingleOrDefault(u => u.Id == userId);
 			}
 
