@@ -778,20 +778,20 @@ namespace ArticleRatings
             Stat previousProperStat = null;
             Voting previousExcluded = null;
             bool break_outer = false;
-            foreach (var qt in article.Stats.Values)
+            foreach (var walked in article.Stats.Values)
             {
                 if (break_outer)
                     break;
 
-                if (qt == stat)
+                if (walked == stat)
                     break_outer = true;
 
-                // The check is made on the requested stat, not qt. While no earlier single-voting
-                // stat exists, previousProperStat is null.
+                // The check is made on the requested stat, not on the walked one. While no earlier
+                // single-voting stat exists, previousProperStat is null.
                 if (!stat.IsDuplicate(previousProperStat))
                     analysis = "Not analyzed";
 
-                var possibles = qt.VotingsIncluded;
+                var possibles = walked.VotingsIncluded;
                 if (possibles != null)
                 {
                     if (possibles.Count == 0)
@@ -803,7 +803,7 @@ namespace ArticleRatings
                         var voting = possibles[0];
                         analysis = Analysis(voting, previousExcluded);
                         previousExcluded = voting;
-                        previousProperStat = qt;
+                        previousProperStat = walked;
                     }
                 }
             }

@@ -231,7 +231,7 @@ namespace ArticleRatings
 				// add query to enumerable
 				Func<IEnumerable<Stat>, IEnumerable<IDetailLineEx>> query = (IEnumerable<Stat> filtered) => {
 
-					List<IDetailLineEx> query2 = new List<IDetailLineEx>();
+					List<IDetailLineEx> lines = new List<IDetailLineEx>();
 					Stat prev = null;
 
 					foreach(Stat stat in filtered) {
@@ -240,10 +240,10 @@ namespace ArticleRatings
 						// hidden rows between the two.
 						IStatEx statex = prev == null ? new StatEx(stat, true) : CreateStatEx(stat, prev);
 
-						query2.Add(new DetailLineEx(stat, statex));
+						lines.Add(new DetailLineEx(stat, statex));
 						prev = stat;
 					}
-					return query2;
+					return lines;
 				};
 
 				return query(filter(Values));
