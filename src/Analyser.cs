@@ -198,8 +198,6 @@ namespace ArticleRatings
         // ui
         private static SynchronizationContext
             _Context = null;
-        private static Article
-            _Article = null;
 
         #endregion Fields
 
@@ -216,7 +214,6 @@ namespace ArticleRatings
 
             // ui
             _Context = SynchronizationContext.Current;
-            _Article = article;
 
             _Cancel = false;
             _Thread = new Thread(AnalyseMain);
